@@ -1,3 +1,4 @@
+// 替身：游戏更新服务器的文件服务：在 127.0.0.1 上用 HttpListener 提供一个目录，支持 Range: bytes=N-。
 using System;
 using System.IO;
 using System.Net;
@@ -5,7 +6,6 @@ using System.Threading;
 
 namespace QuanoTor
 {
-    /// <summary>替身更新服务器的文件服务：在 127.0.0.1 上用 HttpListener 提供一个目录，支持 Range: bytes=N-。</summary>
     public class FileServer : IDisposable
     {
         private readonly string _dir;
@@ -24,9 +24,12 @@ namespace QuanoTor
 
         private void Loop()
         {
-            while (_listener.IsListening)
+            while (true)
             {
-                try { Handle(_listener.GetContext()); }
+                HttpListenerContext ctx;
+                try { ctx = _listener.GetContext(); }
+                catch { return; } // 已停止
+                try { Handle(ctx); }
                 catch (Exception ex) { Console.WriteLine("请求失败: " + ex.Message); }
             }
         }

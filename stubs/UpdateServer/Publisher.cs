@@ -1,3 +1,4 @@
+// 替身：游戏更新服务器的发布部分：为一个目录生成 manifest.json 并用 signing-key.xml 签名。
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,7 +8,6 @@ using System.Web.Script.Serialization;
 
 namespace QuanoTor
 {
-    /// <summary>替身更新服务器的发布部分：为一个目录生成 manifest.json 并用 signing-key.xml 签名。</summary>
     public static class Publisher
     {
         public static void Publish(string dir, string version, string minLauncher, string channel, int port)
