@@ -93,7 +93,7 @@ namespace QuanoTor
         {
             Install();
             Assert.Equal("a v1", Installed("a.txt"));
-            Assert.Equal(File.ReadAllText(Path.Combine(_release, "data", "b.bin")), Installed("data/b.bin"));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_release, "data", "b.bin")), File.ReadAllBytes(Path.Combine(NewUpdater().GameDir, "data", "b.bin")));
             Assert.Equal("1.0.0", NewUpdater().ReadLocalVersion());
             Assert.Equal(100, _percent);
             Assert.Equal("更新完成", _status[_status.Count - 1]);
