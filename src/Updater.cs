@@ -93,6 +93,8 @@ namespace QuanoTor
                 catch (Exception ex)
                 {
                     last = ex;
+                    WebException wex = ex as WebException;
+                    if (wex != null && wex.Response != null) wex.Response.Close();
                     Logger.Log("manifest 源失败: " + url + " -> " + ex.Message);
                 }
             }
@@ -120,6 +122,7 @@ namespace QuanoTor
         private byte[] TryDownloadBytes(string url)
         {
             try { return DownloadBytes(url); }
+            catch (WebException ex) { if (ex.Response != null) ex.Response.Close(); return null; }
             catch { return null; }
         }
 
@@ -230,7 +233,7 @@ namespace QuanoTor
                 // 备份旧文件
                 if (File.Exists(target))
                 {
-                    string backup = BackupTarget(manifest.version, f.path);
+                    string backup = BackupTarget(ReadLocalVersion(), f.path);
                     Directory.CreateDirectory(Path.GetDirectoryName(backup));
                     File.Copy(target, backup, true);
                     Logger.Log("已备份: " + target + " -> " + backup);
@@ -402,10 +405,12 @@ namespace QuanoTor
                 HttpWebResponse br = wex.Response as HttpWebResponse;
                 if (br != null && br.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
+                    br.Close();
                     try { File.Delete(tempFile); } catch { }
                     DownloadFile(url, tempFile, expectedSize, completedBefore, totalSize, percent);
                     return;
                 }
+                if (wex.Response != null) wex.Response.Close();
                 throw;
             }
         }

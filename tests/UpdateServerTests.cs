@@ -109,11 +109,12 @@ namespace QuanoTor
             Install();
             Assert.Equal("a v2", Installed("a.txt"));
             Assert.DoesNotContain(_status, s => s.Contains("b.bin"));
-            Assert.Equal("a v1", File.ReadAllText(Path.Combine(_base, "launcher", "Backups", "1.1.0", "a.txt")));
+            Assert.Equal("a v1", File.ReadAllText(Path.Combine(_base, "launcher", "Backups", "1.0.0", "a.txt")));
 
             Updater u = NewUpdater();
             Assert.True(u.RestoreBackup(u.LatestBackupVersion(), s => { }));
             Assert.Equal("a v1", Installed("a.txt"));
+            Assert.Equal("1.0.0", u.ReadLocalVersion());
         }
 
         [Fact]
