@@ -205,6 +205,7 @@ namespace QuanoTor
             long total = 0;
             foreach (ManifestFile f in manifest.files) if (f != null && f.size > 0) total += f.size;
             long done = 0;
+            string oldVersion = ReadLocalVersion(); // 备份按被替换的版本命名
 
             int idx = 0;
             foreach (ManifestFile f in manifest.files)
@@ -233,7 +234,7 @@ namespace QuanoTor
                 // 备份旧文件
                 if (File.Exists(target))
                 {
-                    string backup = BackupTarget(ReadLocalVersion(), f.path);
+                    string backup = BackupTarget(oldVersion, f.path);
                     Directory.CreateDirectory(Path.GetDirectoryName(backup));
                     File.Copy(target, backup, true);
                     Logger.Log("已备份: " + target + " -> " + backup);
