@@ -12,7 +12,6 @@ namespace QuanoTor
     public class Updater
     {
         private readonly LauncherConfig _cfg;
-        private readonly string _baseDir;
         private readonly string _gameDir;
         private readonly string _backupDir;
         private readonly string _tempDir;
@@ -22,7 +21,6 @@ namespace QuanoTor
         public Updater(LauncherConfig cfg, string baseDir)
         {
             _cfg = cfg;
-            _baseDir = baseDir;
             _gameDir = ConfigLoader.ResolveDir(baseDir, cfg.game_dir);
             _backupDir = ConfigLoader.ResolveDir(baseDir, cfg.backups_dir);
             _tempDir = Path.Combine(baseDir, "temp");
