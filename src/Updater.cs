@@ -250,10 +250,10 @@ namespace QuanoTor
                         DownloadFile(u, tempFile, f.size, done, total, percent);
                         okDl = true; break;
                     }
-                    catch (Exception ex0)
+                    catch (Exception ex)
                     {
-                        lastDl = ex0;
-                        Logger.Log("下载失败: " + u + " -> " + ex0.Message);
+                        lastDl = ex;
+                        Logger.Log("下载失败: " + u + " -> " + ex.Message);
                         // 这条线路没下完的部分先删掉，别让 .part 残留无限大
                         try { if (File.Exists(tempFile)) File.Delete(tempFile); } catch { }
                     }
